@@ -166,6 +166,22 @@ namespace CYVITIX.ServiceAgents.Tests
       m_Agent.ScpSend(second, 1, new byte[1]);
       Assert.Equal(0u, NextMessage(0x2002));
     }
+
+    [Fact]
+    public void AFaultTellsEveryWindowAndTheNextOpenConnectsAnew()
+    {
+      int handle = m_Agent.ScpOpenW("PLC-FAULT");
+      Assert.Equal(0, m_Agent.SetSinecHWndMsg(handle, 0x3001, 0x0403));
+      Guid before = ClientWith("PLC-FAULT").Id;
+
+      Program.ForgetClients();
+      Assert.Equal(-1, m_Agent.ScpSend(handle, 1, new byte[1]));
+
+      Assert.Equal(0x0403u, NextMessage(0x3001));
+      Assert.Equal(928, m_Agent.ScpGetErrno());
+      Assert.True(m_Agent.ScpOpenW("PLC-FAULT") >= 0);
+      Assert.NotEqual(before, ClientWith("PLC-FAULT").Id);
+    }
   }
 
   public class EndpointTests

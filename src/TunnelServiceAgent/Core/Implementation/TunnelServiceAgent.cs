@@ -293,11 +293,11 @@ namespace CYVITIX.ServiceAgents
       {
         lock (m_LockObject)
         {
+          var oldState = State;
           m_Trace.Trace(TraceLevel.Error, "TunnelServiceAgent.HandleFaultedEvent destroy the channel");
           DestroyChannel();
 
           m_Trace.Trace(TraceLevel.Error, "TunnelServiceAgent.HandleFaultedEvent set state to not ready");
-          var oldState = State;
           State = AgentState.NotReady;
 
           //inform client agents
