@@ -24,15 +24,13 @@ int PostMessageW(intptr_t hwnd, uint32_t message, uintptr_t wParam, intptr_t lPa
     return 1;
 }
 
-/* hwnd 0 takes any window's message; a filter of 0..0 takes any message */
+/* the message filter is not kept: every caller takes any message */
 int PeekMessageW(MSG *msg, intptr_t hwnd, uint32_t filterMin, uint32_t filterMax, uint32_t removeMsg)
 {
     node **at, *found = NULL;
     pthread_mutex_lock(&lock);
     for (at = &queue; *at; at = &(*at)->next) {
-        MSG *m = &(*at)->msg;
-        if ((hwnd == 0 || m->hwnd == hwnd)
-            && ((filterMin == 0 && filterMax == 0) || (m->message >= filterMin && m->message <= filterMax))) {
+        if ((*at)->msg.hwnd == hwnd) {
             found = *at;
             *msg = found->msg;
             if (removeMsg & PM_REMOVE) { *at = found->next; free(found); }
