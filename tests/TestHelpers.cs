@@ -5,7 +5,9 @@ namespace CYVITIX.ServiceAgents.Tests
   using System.Linq;
   using System.Runtime.InteropServices;
   using System.Runtime.Serialization;
+  using System.Text;
   using System.Threading;
+  using System.Xml;
 
   using CommonInterfaces;
   using CommonServices;
@@ -32,16 +34,14 @@ namespace CYVITIX.ServiceAgents.Tests
       return TunnelService.Clients.Single(client => client.Handles.Values.Any(handle => handle.Device == device));
     }
 
-    /// <summary>What the statistic pipe would carry: the data contract, written and read as the interface.</summary>
-    public static IConnectionStateInfo OverThePipe(ConnectionStateInfo info)
+    /// <summary>What the statistic pipe would carry: the data contract, written and read as the interface, with the message changed on the way if asked.</summary>
+    public static IConnectionStateInfo OverThePipe(ConnectionStateInfo info, Func<string, string> onTheWay = null)
     {
       DataContractSerializer serializer = new DataContractSerializer(typeof(IConnectionStateInfo), new DataContractSerializerSettings { DataContractResolver = new TunnelServicesTypeResolver() });
-      using (MemoryStream stream = new MemoryStream())
-      {
-        serializer.WriteObject(stream, info);
-        stream.Position = 0;
-        return (IConnectionStateInfo)serializer.ReadObject(stream);
-      }
+      StringBuilder message = new StringBuilder();
+      using (XmlWriter writer = XmlWriter.Create(message)) serializer.WriteObject(writer, info);
+      string received = onTheWay == null ? message.ToString() : onTheWay(message.ToString());
+      using (XmlReader reader = XmlReader.Create(new StringReader(received))) return (IConnectionStateInfo)serializer.ReadObject(reader);
     }
 
     /// <summary>Runs the callback in a new application domain, so with a new agent; its results are the domain's data.</summary>

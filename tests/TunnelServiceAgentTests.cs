@@ -5,6 +5,7 @@ namespace CYVITIX.ServiceAgents.Tests
   using System.Diagnostics;
   using System.IO;
   using System.Linq;
+  using System.Runtime.Serialization;
   using System.Text;
   using System.Threading;
 
@@ -65,6 +66,16 @@ namespace CYVITIX.ServiceAgents.Tests
       Assert.Equal(new object[] { sent.ProcessId, sent.ProcessName, sent.State, sent.Timestamp, sent.EndpointType, sent.RemoteAddress, sent.ClientID, sent.ErrorCode },
                    new object[] { read.ProcessId, read.ProcessName, read.State, read.Timestamp, read.EndpointType, read.RemoteAddress, read.ClientID, read.ErrorCode });
       Assert.Equal(sent.S7DosHandles, read.S7DosHandles);
+    }
+
+    [Fact]
+    public void OnlyAProjectTypeOfTheDeclaredTypeIsReadBack()
+    {
+      ConnectionStateInfo sent = new ConnectionStateInfo();
+      Assert.Throws<SerializationException>(() => OverThePipe(sent, message => message.Replace(typeof(ConnectionStateInfo).FullName, typeof(TcpEndPoint).FullName)));
+      const string OtherAssembly = "System.Data.OracleClient, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089";
+      Assert.Throws<SerializationException>(() => OverThePipe(sent, message => message.Replace("\"CYVITIX.CommonServices\"", "\"" + OtherAssembly + "\"")));
+      Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), assembly => assembly.GetName().Name == "System.Data.OracleClient");
     }
   }
 
@@ -205,6 +216,25 @@ namespace CYVITIX.ServiceAgents.Tests
       Configuration relay = new Configuration();
       relay.EndPoints.Azure = new AzureEndPoint { Active = true, ServiceNamespace = RelayNamespace, ServicePath = Program.RelayServicePath };
       Assert.Equal(0, m_Agent.CheckConnection(relay));
+    }
+
+    [Fact]
+    public void WhatTheSettingsFileLeavesOutKeepsItsDefault()
+    {
+      string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationServiceAgent.ClientConfigurationFileName);
+      string shipped = File.ReadAllText(file);
+      File.WriteAllText(file, "<Configuration xmlns=\"http://schemas.datacontract.org/2004/07/CYVITIX.CommonServices.Tunnel\"><EndPoints><Tcp><Active>true</Active>"
+                              + "<HostName>localhost</HostName><Port>8740</Port></Tcp></EndPoints></Configuration>");
+      try
+      {
+        IConfiguration read = ConfigurationServiceAgent.CurrentInstance.GetClientConfiguration();
+        Assert.Equal(30, read.System.ReconnectTimeout);
+        Assert.Equal(0, m_Agent.CheckConnection(read));
+      }
+      finally
+      {
+        File.WriteAllText(file, shipped);
+      }
     }
   }
 

@@ -1,12 +1,14 @@
 namespace CYVITIX.CommonServices
 {
   using System;
+  using System.Linq;
   using System.Runtime.Serialization;
   using System.Xml;
 
   /// <summary>
   /// Lets the project's concrete data types travel where a contract declares an interface:
-  /// such a type is written under its full name, in the namespace of its assembly's name.
+  /// such a type is written under its full name, in the namespace of its assembly's name. One is read back only from a
+  /// loaded assembly of the project, and only where the contract declares a type that it is.
   /// </summary>
   public class TunnelServicesTypeResolver : DataContractResolver
   {
@@ -29,7 +31,11 @@ namespace CYVITIX.CommonServices
       Type type = knownTypeResolver.ResolveName(typeName, typeNamespace, declaredType, null);
       if (type != null || !typeName.StartsWith(ProjectPrefix, StringComparison.Ordinal)) return type;
 
-      return Type.GetType(typeName + ", " + typeNamespace);
+      if (!typeNamespace.StartsWith(ProjectPrefix, StringComparison.Ordinal)) return null;
+
+      type = AppDomain.CurrentDomain.GetAssemblies().Where(assembly => assembly.GetName().Name == typeNamespace)
+                      .SelectMany(assembly => assembly.GetExportedTypes()).FirstOrDefault(exported => exported.FullName == typeName);
+      return type != null && declaredType.IsAssignableFrom(type) ? type : null;
     }
   }
 }

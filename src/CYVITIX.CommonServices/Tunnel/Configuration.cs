@@ -6,41 +6,63 @@ namespace CYVITIX.CommonServices.Tunnel
 
   using CommonInterfaces.Tunnel;
 
-  /// <summary>The tunnel configuration. A new one holds the defaults: every section present, every endpoint inactive.</summary>
+  /// <summary>
+  /// The tunnel configuration. A new one holds the defaults: every section present, every endpoint inactive. So does a
+  /// read one, for what its message leaves out: the serializer runs no constructor, only the OnDeserializing methods.
+  /// </summary>
   [DataContract]
   public class Configuration : IConfiguration
   {
+    public Configuration() => SetDefaults(default);
+
     [DataMember]
     public Guid Id { get; set; }
 
     [DataMember]
-    public EndPoints EndPoints { get; set; } = new EndPoints();
+    public EndPoints EndPoints { get; set; }
 
     [DataMember]
-    public SystemConfiguration System { get; set; } = new SystemConfiguration();
+    public SystemConfiguration System { get; set; }
 
     IEndPoints IConfiguration.EndPoints => EndPoints;
 
     ISystemConfiguration IConfiguration.System => System;
+
+    [OnDeserializing]
+    private void SetDefaults(StreamingContext context)
+    {
+      EndPoints = new EndPoints();
+      System = new SystemConfiguration();
+    }
   }
 
   [DataContract]
   public class EndPoints : IEndPoints
   {
-    [DataMember]
-    public TcpEndPoint Tcp { get; set; } = new TcpEndPoint();
+    public EndPoints() => SetDefaults(default);
 
     [DataMember]
-    public HttpsEndPoint Https { get; set; } = new HttpsEndPoint();
+    public TcpEndPoint Tcp { get; set; }
 
     [DataMember]
-    public AzureEndPoint Azure { get; set; } = new AzureEndPoint();
+    public HttpsEndPoint Https { get; set; }
+
+    [DataMember]
+    public AzureEndPoint Azure { get; set; }
 
     ITcpEndPoint IEndPoints.Tcp => Tcp;
 
     IHttpsEndPoint IEndPoints.Https => Https;
 
     IAzureEndPoint IEndPoints.Azure => Azure;
+
+    [OnDeserializing]
+    private void SetDefaults(StreamingContext context)
+    {
+      Tcp = new TcpEndPoint();
+      Https = new HttpsEndPoint();
+      Azure = new AzureEndPoint();
+    }
   }
 
   [DataContract]
@@ -88,13 +110,22 @@ namespace CYVITIX.CommonServices.Tunnel
   [DataContract]
   public class SystemConfiguration : ISystemConfiguration
   {
-    [DataMember]
-    public List<UserAuthentication> Authentications { get; set; } = new List<UserAuthentication>();
+    public SystemConfiguration() => SetDefaults(default);
 
     [DataMember]
-    public int ReconnectTimeout { get; set; } = 30;
+    public List<UserAuthentication> Authentications { get; set; }
+
+    [DataMember]
+    public int ReconnectTimeout { get; set; }
 
     IEnumerable<IUserAuthentication> ISystemConfiguration.Authentications => Authentications;
+
+    [OnDeserializing]
+    private void SetDefaults(StreamingContext context)
+    {
+      Authentications = new List<UserAuthentication>();
+      ReconnectTimeout = 30;
+    }
   }
 
   [DataContract]

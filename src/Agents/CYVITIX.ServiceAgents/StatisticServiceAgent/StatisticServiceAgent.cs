@@ -86,7 +86,6 @@ namespace CYVITIX.ServiceAgents
             NetNamedPipeBinding netNamedPipeBinding = new NetNamedPipeBinding();
             EndpointAddress endpointAddress = new EndpointAddress("net.pipe://localhost/S7TunnelStatistic");
             ChannelFactory<IStatisticServiceChannel> channelFactory = new ChannelFactory<IStatisticServiceChannel>(netNamedPipeBinding, endpointAddress);
-            IStatisticServiceChannel statisticChannel = channelFactory.CreateChannel();
             System.ServiceModel.Description.ContractDescription contractDescription = channelFactory.Endpoint.Contract;
             foreach (System.ServiceModel.Description.OperationDescription operation in contractDescription.Operations)
             {
@@ -98,6 +97,8 @@ namespace CYVITIX.ServiceAgents
                 }
                 dataContractBehavior.DataContractResolver = new TunnelServicesTypeResolver();
             }
+
+            IStatisticServiceChannel statisticChannel = channelFactory.CreateChannel();
 
             statisticChannel.Faulted += OnChannelFaulted;
             return statisticChannel;

@@ -350,9 +350,9 @@ namespace CYVITIX.ServiceAgents
 
       DuplexChannelFactory<ITunnelServiceChannel> channelFactory = new DuplexChannelFactory<ITunnelServiceChannel>(instanceContext, binding, endpoint);
 
-      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
-
       SetTypeResolver(channelFactory.Endpoint.Contract);
+
+      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
 
       return newChannel;
     }
@@ -368,13 +368,13 @@ namespace CYVITIX.ServiceAgents
       DuplexChannelFactory<ITunnelServiceChannel> channelFactory = new DuplexChannelFactory<ITunnelServiceChannel>(instanceContext, endpointBinding, new EndpointAddress(serviceUri));
       channelFactory.Endpoint.Behaviors.Add(new TransportClientEndpointBehavior
       {
-        TokenProvider = TokenProvider.CreateSharedAccessSignatureTokenProvider(m_Configuration.EndPoints.Azure.SharedSecretProvider,
-                                                                               m_Configuration.EndPoints.Azure.SharedSecretValue)
+        TokenProvider = TokenProvider.CreateSharedAccessSignatureTokenProvider(config.EndPoints.Azure.SharedSecretProvider,
+                                                                               config.EndPoints.Azure.SharedSecretValue)
       });
 
-      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
-
       SetTypeResolver(channelFactory.Endpoint.Contract);
+
+      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
 
       return newChannel;
     }
@@ -419,9 +419,9 @@ namespace CYVITIX.ServiceAgents
       }
 
 
-      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
-
       SetTypeResolver(channelFactory.Endpoint.Contract);
+
+      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
 
       return newChannel;
     }
