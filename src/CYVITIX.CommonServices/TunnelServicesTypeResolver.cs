@@ -7,8 +7,8 @@ namespace CYVITIX.CommonServices
 
   /// <summary>
   /// Lets the project's concrete data types travel where a contract declares an interface:
-  /// such a type is written under its full name, in the namespace of its assembly's name. One is read back only from a
-  /// loaded assembly of the project, and only where the contract declares a type that it is.
+  /// such a type is written under its full name, in the namespace of its assembly's name. One is read back only from an
+  /// assembly already loaded, and only where the contract declares a type that it is.
   /// </summary>
   public class TunnelServicesTypeResolver : DataContractResolver
   {
@@ -30,8 +30,6 @@ namespace CYVITIX.CommonServices
     {
       Type type = knownTypeResolver.ResolveName(typeName, typeNamespace, declaredType, null);
       if (type != null || !typeName.StartsWith(ProjectPrefix, StringComparison.Ordinal)) return type;
-
-      if (!typeNamespace.StartsWith(ProjectPrefix, StringComparison.Ordinal)) return null;
 
       type = AppDomain.CurrentDomain.GetAssemblies().Where(assembly => assembly.GetName().Name == typeNamespace)
                       .SelectMany(assembly => assembly.GetExportedTypes()).FirstOrDefault(exported => exported.FullName == typeName);
