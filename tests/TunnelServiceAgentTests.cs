@@ -92,6 +92,8 @@ namespace CYVITIX.ServiceAgents.Tests
 
       TunnelClient client = ClientWith("PLC-KEEPALIVE");
       int keepAlives = client.KeepAlives;
+      Assert.True(SpinWait.SpinUntil(() => client.KeepAlives > keepAlives, 10000));
+      keepAlives = client.KeepAlives;
       Thread.Sleep(TunnelService.ReconnectTimeout * 500 * 3 + 300);
       Assert.InRange(client.KeepAlives - keepAlives, 2, 4);
     }
