@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using CYVITIX.CommonInterfaces;
 using CYVITIX.CommonInterfaces.Tunnel;
 using CYVITIX.CommonServices;
@@ -86,13 +87,12 @@ namespace CYVITIX.ServiceAgents
             NetNamedPipeBinding netNamedPipeBinding = new NetNamedPipeBinding();
             EndpointAddress endpointAddress = new EndpointAddress("net.pipe://localhost/S7TunnelStatistic");
             ChannelFactory<IStatisticServiceChannel> channelFactory = new ChannelFactory<IStatisticServiceChannel>(netNamedPipeBinding, endpointAddress);
-            System.ServiceModel.Description.ContractDescription contractDescription = channelFactory.Endpoint.Contract;
-            foreach (System.ServiceModel.Description.OperationDescription operation in contractDescription.Operations)
+            foreach (OperationDescription operation in channelFactory.Endpoint.Contract.Operations)
             {
-                System.ServiceModel.Description.DataContractSerializerOperationBehavior dataContractBehavior = operation.Behaviors.Find<System.ServiceModel.Description.DataContractSerializerOperationBehavior>() as System.ServiceModel.Description.DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 if (dataContractBehavior == null)
                 {
-                    dataContractBehavior = new System.ServiceModel.Description.DataContractSerializerOperationBehavior(operation);
+                    dataContractBehavior = new DataContractSerializerOperationBehavior(operation);
                     operation.Behaviors.Add(dataContractBehavior);
                 }
                 dataContractBehavior.DataContractResolver = new TunnelServicesTypeResolver();
