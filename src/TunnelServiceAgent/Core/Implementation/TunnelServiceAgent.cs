@@ -151,7 +151,7 @@ namespace CYVITIX.ServiceAgents
 
       try
       {
-        if (ConfigurationServiceAgent.CurrentInstance is ConfigurationServiceAgent serviceAgent) m_Configuration = serviceAgent.GetClientConfiguration() as Configuration;
+        m_Configuration = ConfigurationServiceAgent.CurrentInstance.GetClientConfiguration() as Configuration;
 
         if (m_Configuration == null)
         {
@@ -305,8 +305,7 @@ namespace CYVITIX.ServiceAgents
           {
             m_Trace.Trace(TraceLevel.Error, "TunnelServiceAgent.HandleFaultedEvent inform all clients about faulted channel");
             m_LastErrorNumber = 928;
-            foreach (ScpHandleData window in (from window in m_WindowsToInform
-                                              select window.Value))
+            foreach (ScpHandleData window in m_WindowsToInform.Values)
             {
               m_CallbackInstance.OnSinecHwdEventReceived(0, 
                                                          window.HiddenWindowHandle,
@@ -352,9 +351,7 @@ namespace CYVITIX.ServiceAgents
 
       SetTypeResolver(channelFactory.Endpoint.Contract);
 
-      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
-
-      return newChannel;
+      return channelFactory.CreateChannel();
     }
 
     private ITunnelServiceChannel CreateServiceBusChannel(IConfiguration config)
@@ -374,9 +371,7 @@ namespace CYVITIX.ServiceAgents
 
       SetTypeResolver(channelFactory.Endpoint.Contract);
 
-      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
-
-      return newChannel;
+      return channelFactory.CreateChannel();
     }
 
     private ITunnelServiceChannel CreateHttpsChannel(IConfiguration config)
@@ -421,9 +416,7 @@ namespace CYVITIX.ServiceAgents
 
       SetTypeResolver(channelFactory.Endpoint.Contract);
 
-      ITunnelServiceChannel newChannel = channelFactory.CreateChannel();
-
-      return newChannel;
+      return channelFactory.CreateChannel();
     }
 
     private ITunnelServiceChannel CreateTestServiceChannel(IConfiguration config)
@@ -1020,7 +1013,7 @@ namespace CYVITIX.ServiceAgents
       int count = 0;
       lock (TunnelServiceState.Lock)
       {
-        count += (from ConnectionStateInfo connection in TunnelServiceState.Current.ActiveConnections
+        count += (from connection in TunnelServiceState.Current.ActiveConnections
                   select connection.S7DosHandles.Count).Sum();
       }
 
