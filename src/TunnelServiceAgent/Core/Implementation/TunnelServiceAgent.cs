@@ -245,11 +245,8 @@ namespace CYVITIX.ServiceAgents
     {
       if (m_Channel == null) return;
 
-      var taken = false;
-      try
+      lock (m_LockObject)
       {
-        Monitor.Enter(m_LockObject, ref taken);
-
         if (m_Channel == null) return;
         
         try
@@ -277,13 +274,6 @@ namespace CYVITIX.ServiceAgents
         m_Channel.Closed -= OnChannelClosed;
 
         m_Channel = null;
-      }
-      finally
-      {
-        if (taken)
-        {
-          Monitor.Exit(m_LockObject);
-        }
       }
     }
 
